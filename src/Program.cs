@@ -70,7 +70,7 @@ namespace AppGetter
                     catch
                     {
                         Console.ForegroundColor = ConsoleColor.Red;
-                        Console.WriteLine("something went wrong. Could not find" +
+                        Console.WriteLine("something went wrong. Could not find " +
                         "the file:\n" + website + "/appgetter/" + getValue + ".info" +
                         "\nCheck" + " your source and internet connection");
                         Console.ForegroundColor = ConsoleColor.Cyan;
