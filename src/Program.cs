@@ -30,7 +30,8 @@ namespace AppGetter
             {
                 Console.ForegroundColor = ConsoleColor.Cyan;
                 input = Console.ReadLine();
-                if (input == "exit" || input == "quit")
+                // End of input (null) ends the program as exit does.
+                if (input == null || input == "exit" || input == "quit")
                 {
                     Console.WriteLine("Prepairing to exit interface");
                     Environment.Exit(0);
@@ -50,10 +51,10 @@ namespace AppGetter
                     {
                         string type = w.DownloadString(website + "/appgetter/" + getValue + ".info");
                         string message = w.DownloadString(website + "/appgetter/" + getValue + ".msg");
-                        // The .info body holds the file extension; stripping newlines keeps a
+                        // The .info body holds the file extension; stripping CR and LF keeps a
                         // trailing line break out of the next URL and file name.
-                        type = type.Replace("\n", string.Empty);
-                        string app = w.DownloadString(website + "/appgetter/" + getValue + type);
+                        type = type.Replace("\r", string.Empty).Replace("\n", string.Empty);
+                        byte[] app = w.DownloadData(website + "/appgetter/" + getValue + type);
                         Console.ForegroundColor = ConsoleColor.Red;
                         Console.WriteLine(message);
                         string target = ResolveInBase(getValue + type);
@@ -64,7 +65,7 @@ namespace AppGetter
                         }
                         else
                         {
-                            File.WriteAllText(target, app);
+                            File.WriteAllBytes(target, app);
                         }
                     }
                     catch

@@ -7,7 +7,7 @@ using Xunit;
 namespace AppGetter.Tests;
 
 // Each test starts AppGetter.dll in a fresh working directory, against a site on 127.0.0.1 that
-// serves only the files the test names.
+// serves only the files the test names, one byte a char (Latin1), so a body may be binary.
 public class ProgramTests : IDisposable
 {
     readonly string root = Directory.CreateTempSubdirectory().FullName;
@@ -37,7 +37,7 @@ public class ProgramTests : IDisposable
                 var context = await site.GetContextAsync();
                 bool found = files.TryGetValue(context.Request.Url!.AbsolutePath, out var body);
                 context.Response.StatusCode = found ? 200 : 404;
-                if (found) await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body!));
+                if (found) await context.Response.OutputStream.WriteAsync(Encoding.Latin1.GetBytes(body!));
                 context.Response.Close();
             }
         }
@@ -81,8 +81,12 @@ public class ProgramTests : IDisposable
         files["/appgetter/hello.info"] = ".txt\n";
         files["/appgetter/hello.msg"] = "Hello is installed";
         files["/appgetter/hello.txt"] = "hello app";
-        Assert.Contains("Hello is installed", Run(address, "getapp hello", "exit").Out);
+        files["/appgetter/tool.info"] = ".bin\r\n";
+        files["/appgetter/tool.msg"] = "tool";
+        files["/appgetter/tool.bin"] = "\u00ff\u00fe\u0000\u0080";
+        Assert.Contains("Hello is installed", Run(address, "getapp hello", "getapp tool", "exit").Out);
         Assert.Equal("hello app", File.ReadAllText(Path.Combine(dir, "hello.txt")));
+        Assert.Equal(new byte[] { 0xff, 0xfe, 0x00, 0x80 }, File.ReadAllBytes(Path.Combine(dir, "tool.bin")));
     }
 
     [Fact]
