@@ -38,29 +38,29 @@ namespace AppGetter
                 }
                 // Only the first whole word is the command, so "getapp foo" yields "getapp" while
                 // the app name comes from the last space-separated token.
-                string getrawcmd = Regex.Match(input, @"\b[A-Za-z]+\b", RegexOptions.Singleline).Value;
+                string command = Regex.Match(input, @"\b[A-Za-z]+\b", RegexOptions.Singleline).Value;
                 // With no space this is the whole input, so a bare "getapp" asks for an app named
                 // "getapp".
-                string getValue = input.Split(' ').Last();
-                if (getrawcmd == "getapp")
+                string appName = input.Split(' ').Last();
+                if (command == "getapp")
                 {
-                    Console.WriteLine("GetApp for app: " + getValue);
+                    Console.WriteLine("GetApp for app: " + appName);
                     WebClient w = new WebClient();
                     Console.WriteLine("Downloading");
                     try
                     {
-                        string type = w.DownloadString(website + "/appgetter/" + getValue + ".info");
-                        string message = w.DownloadString(website + "/appgetter/" + getValue + ".msg");
+                        string type = w.DownloadString(website + "/appgetter/" + appName + ".info");
+                        string message = w.DownloadString(website + "/appgetter/" + appName + ".msg");
                         // The .info body holds the file extension; stripping CR and LF keeps a
                         // trailing line break out of the next URL and file name.
                         type = type.Replace("\r", string.Empty).Replace("\n", string.Empty);
-                        byte[] app = w.DownloadData(website + "/appgetter/" + getValue + type);
+                        byte[] app = w.DownloadData(website + "/appgetter/" + appName + type);
                         Console.ForegroundColor = ConsoleColor.Red;
                         Console.WriteLine(message);
-                        string target = ResolveInBase(getValue + type);
+                        string target = ResolveInBase(appName + type);
                         if (target == null)
                         {
-                            Console.WriteLine("Could not save the file: " + getValue + type);
+                            Console.WriteLine("Could not save the file: " + appName + type);
                             Console.ForegroundColor = ConsoleColor.Cyan;
                         }
                         else
@@ -72,7 +72,7 @@ namespace AppGetter
                     {
                         Console.ForegroundColor = ConsoleColor.Red;
                         Console.WriteLine("something went wrong. Could not find " +
-                        "the file:\n" + website + "/appgetter/" + getValue + ".info" +
+                        "the file:\n" + website + "/appgetter/" + appName + ".info" +
                         "\nCheck" + " your source and internet connection");
                         Console.ForegroundColor = ConsoleColor.Cyan;
                     }
